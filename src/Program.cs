@@ -123,9 +123,8 @@ namespace CleanSweep
             // Depth starts at -1, so the root prints with no indent and each nested level adds two
             // spaces. It must drop back by one before every normal return.
             depth++;
-            // Replace swaps every occurrence of the root text in the path for "..", not only the
-            // leading one; this affects only what is printed.
-            Console.WriteLine(string.Format("{0}{1}", new string(indentchar, charsperindent * depth), folderPath.Replace(root, "..")));
+            // Every path here starts with the root, which prints as "..".
+            Console.WriteLine(string.Format("{0}{1}", new string(indentchar, charsperindent * depth), ".." + folderPath.Substring(root.Length)));
 
             CleanCount dirs;
             dirs = new CleanCount();
