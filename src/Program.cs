@@ -192,9 +192,13 @@ namespace CleanSweep
                 // Delete empty folders
                 if (Directory.Exists(folder) && Directory.GetFiles(folder).Length == 0 && Directory.GetDirectories(folder).Length == 0)
                 {
-                    Directory.Delete(folder, true);
-                    dirs.Folders++;
-                    Console.WriteLine(string.Format("{0}[{1} deleted]", new string(indentchar, charsperindent * depth + 1), fileName));
+                    try
+                    {
+                        Directory.Delete(folder, true);
+                        dirs.Folders++;
+                        Console.WriteLine(string.Format("{0}[{1} deleted]", new string(indentchar, charsperindent * depth + 1), fileName));
+                    }
+                    catch { dirs.FolderFailures++; }
                 }
             }
 

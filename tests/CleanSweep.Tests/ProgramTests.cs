@@ -111,14 +111,14 @@ namespace CleanSweep.Tests
         [Fact]
         public void CountsFailuresAndGoesOn()
         {
-            Make("proj/locked.suo", "proj/bin/held", "proj/x.pdb");
-            string[] locked = { Path.Combine(temp, "proj/locked.suo"), Path.Combine(temp, "proj/bin/held") };
+            Make("proj/locked.suo", "proj/bin/held", "proj/x.pdb", "proj/stuck/");
+            string[] locked = { Path.Combine(temp, "proj/locked.suo"), Path.Combine(temp, "proj/bin/held"), Path.Combine(temp, "proj/stuck") };
             Chattr("+i", locked);
             try
             {
                 string[] lines = Run(Exe, "proj");
 
-                AssertStats(lines, 1, 0, 1, 1);
+                AssertStats(lines, 1, 0, 1, 2);
                 Assert.False(File.Exists(Path.Combine(temp, "proj/x.pdb")));
                 Assert.True(File.Exists(locked[0]));
             }
