@@ -126,8 +126,8 @@ namespace CleanSweep
             // Every path here starts with the root, which prints as "..".
             Console.WriteLine(string.Format("{0}{1}", new string(indentchar, charsperindent * depth), ".." + folderPath.Substring(root.Length)));
 
-            CleanCount dirs;
-            dirs = new CleanCount();
+            CleanCount count;
+            count = new CleanCount();
 
             // Process Files
             string[] files = Directory.GetFiles(folderPath);
@@ -145,12 +145,12 @@ namespace CleanSweep
                     try
                     {
                         File.Delete(file);
-                        dirs.Files++;
+                        count.Files++;
                         // Deleted entries are indented one space past their folder's line. For
                         // example, at depth 2 the folder line gets 4 spaces and its entries get 5.
                         Console.WriteLine(string.Format("{0}[{1} deleted]", new string(indentchar, charsperindent * depth + 1), fileName));
                     }
-                    catch { dirs.FileFailures++; }
+                    catch { count.FileFailures++; }
                 }
                 // or has known extension
                 else if (extensionList.Contains(Path.GetExtension(file)))
@@ -158,10 +158,10 @@ namespace CleanSweep
                     try
                     {
                         File.Delete(file);
-                        dirs.Files++;
+                        count.Files++;
                         Console.WriteLine(string.Format("{0}[{1} deleted]", new string(indentchar, charsperindent * depth + 1), fileName));
                     }
-                    catch { dirs.FileFailures++; }
+                    catch { count.FileFailures++; }
                 }
             }
 
@@ -180,14 +180,14 @@ namespace CleanSweep
                         // A recursive delete counts as one folder, however many files and folders
                         // it held.
                         Directory.Delete(folder, true);
-                        dirs.Folders++;
+                        count.Folders++;
                         Console.WriteLine(string.Format("{0}[{1} deleted]", new string(indentchar, charsperindent * depth + 1), fileName));
                     }
-                    catch { dirs.FolderFailures++; }
+                    catch { count.FolderFailures++; }
                 }
                 // Recurse into folder
                 else
-                    dirs += CleanFolder(folder);
+                    count += CleanFolder(folder);
                 
                 // Delete empty folders
                 if (Directory.Exists(folder) && Directory.GetFiles(folder).Length == 0 && Directory.GetDirectories(folder).Length == 0)
@@ -195,15 +195,15 @@ namespace CleanSweep
                     try
                     {
                         Directory.Delete(folder, true);
-                        dirs.Folders++;
+                        count.Folders++;
                         Console.WriteLine(string.Format("{0}[{1} deleted]", new string(indentchar, charsperindent * depth + 1), fileName));
                     }
-                    catch { dirs.FolderFailures++; }
+                    catch { count.FolderFailures++; }
                 }
             }
 
             depth--;
-            return dirs;
+            return count;
         }
     }
 }
