@@ -126,8 +126,7 @@ namespace CleanSweep
             // Every path here starts with the root, which prints as "..".
             Console.WriteLine(string.Format("{0}{1}", new string(indentchar, charsperindent * depth), ".." + folderPath.Substring(root.Length)));
 
-            CleanCount count;
-            count = new CleanCount();
+            CleanCount count = new CleanCount();
 
             // Process Files
             string[] files = Directory.GetFiles(folderPath);
